@@ -84,9 +84,9 @@ namespace GoogleAnalytics.Core
             var hits = tracker.TakePendingHits();
             if (string.IsNullOrEmpty(url)) return;
 
-            foreach (var hit in hits)
+            using (var client = new WebClient())
             {
-                using (var client = new WebClient())
+                foreach (var hit in hits)
                 {
                     client.Headers[HttpRequestHeader.UserAgent] = _platformInfoProvider.UserAgent;
                     client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
