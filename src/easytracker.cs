@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -170,6 +171,8 @@ namespace GoogleAnalytics
         /// </summary>
         /// <param name="config">The ga configuration</param>
         /// <returns></returns>
+        // Synchronized so that concurrent first calls create a single manager and tracker.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private Tracker GetTracker(analytics config)
         {
             // Create tracker if tracker has not been created
