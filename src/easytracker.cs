@@ -42,7 +42,7 @@ namespace GoogleAnalytics
             // Load Configuration
             var config = _instance.LoadConfiguration();
             // LoadConfiguration falls back to a new empty configuration, so this branch is not
-            // reached by the shown code.
+            // reached.
             if (config == null)
                 throw new ConfigurationErrorsException("The Google analytics configuration could not be found.");
             // Return tracker
